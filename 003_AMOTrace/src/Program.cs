@@ -70,7 +70,7 @@ namespace AMO_Trace
             AdomdConnection conn = new AdomdConnection();
             // SessionID ties this ADOMD connection to the AMO session, so its query events reach
             // serv.SessionTrace; a new session would not raise them.
-            conn.ConnectionString = "Data Source=local;Catalog='Adventure Works DW 2008 SE';SessionID=" + serv.SessionID;
+            conn.ConnectionString = "Data Source=http://localhost/xmla/msmdpump.dll;User ID=testuser;Password=testuser;Catalog='Adventure Works DW 2008 SE';SessionID=" + serv.SessionID;
 
             conn.Open();
             

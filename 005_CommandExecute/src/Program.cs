@@ -13,7 +13,7 @@ namespace CommandExecute
             AdomdConnection conn = new AdomdConnection();
             try
             {
-                conn.ConnectionString = "Data Source=local;Catalog= Adventure Works DW 2008 SE";  
+                conn.ConnectionString = "Data Source=http://localhost/xmla/msmdpump.dll;User ID=testuser;Password=testuser;Catalog= Adventure Works DW 2008 SE";  
                 conn.Open();
 
                 string myID = conn.SessionID;
@@ -35,7 +35,7 @@ namespace CommandExecute
 
                 // Passing the saved SessionID rejoins that same session; a fresh session would not
                 // know the session-only member [hundert].
-                conn.ConnectionString = "Data Source=local;Catalog= Adventure Works DW 2008 SE ;SessionID="+myID;
+                conn.ConnectionString = "Data Source=http://localhost/xmla/msmdpump.dll;User ID=testuser;Password=testuser;Catalog= Adventure Works DW 2008 SE ;SessionID="+myID;
                 conn.Open();
 
                MyCommand.CommandText = "Select [Measures].[hundert] on 0 from [Adventure Works]";

@@ -15,7 +15,7 @@ namespace DatenAbrufen
 
        try
        {
-               conn.ConnectionString ="Data Source=local;"+
+               conn.ConnectionString ="Data Source=http://localhost/xmla/msmdpump.dll;User ID=testuser;Password=testuser;"+
                "Catalog= Adventure Works DW 2008 SE";
            conn.Open();
                // The queries run in this order on the one open connection, and each one creates

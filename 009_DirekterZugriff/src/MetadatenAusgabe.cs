@@ -14,7 +14,7 @@ namespace DirekterZugriff
             try
             {
                 AdomdCon.ConnectionString =
-                    "Data Source=local;Catalog= Adventure Works DW 2008 SE";
+                    "Data Source=http://localhost/xmla/msmdpump.dll;User ID=testuser;Password=testuser;Catalog= Adventure Works DW 2008 SE";
                 AdomdCon.Open();
                 //Define a reference to the Customer level.
                 Level lvlCustomer = AdomdCon.Cubes["Adventure Works"].Dimensions["Customer"]

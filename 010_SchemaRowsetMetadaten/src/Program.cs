@@ -11,7 +11,7 @@ namespace SchemaRowsetMetadaten
             AdomdConnection conn = new AdomdConnection();
             try
             {
-                conn.ConnectionString = "Data Source=local;Catalog= Adventure Works DW 2008 SE";
+                conn.ConnectionString = "Data Source=http://localhost/xmla/msmdpump.dll;User ID=testuser;Password=testuser;Catalog= Adventure Works DW 2008 SE";
                 conn.Open();
 
                 AdomdRestrictionCollection restrictions = new AdomdRestrictionCollection();

@@ -17,7 +17,7 @@ namespace MetadatenAbrufen
 
             try
             {
-                conn.ConnectionString = "Data Source=local;Catalog= Adventure Works DW 2008 SE";
+                conn.ConnectionString = "Data Source=http://localhost/xmla/msmdpump.dll;User ID=testuser;Password=testuser;Catalog= Adventure Works DW 2008 SE";
                 conn.Open();
 
                 foreach (Microsoft.AnalysisServices.AdomdClient.CubeDef Temp in conn.Cubes)

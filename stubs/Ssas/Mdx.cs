@@ -243,14 +243,14 @@ namespace Ssas
         {
             Hierarchy h = FindHierarchy(path);
             List<Member> measures = h.Members.Concat(calculated).ToList();
-            bool level = false;
-            List<Member> current = null;
+            List<Member> level = null, current = null;
             foreach (string part in path.Skip(h.IsMeasures ? 1 : 2))
             {
                 string p = part.ToUpperInvariant();
-                if (p == "MEMBERS" || p == "ALLMEMBERS") current = level || h.IsMeasures ? measures.Where(m => m.Hierarchy == h).ToList() : new[] { h.All }.Concat(h.Members).ToList();
+                if (p == "MEMBERS" || p == "ALLMEMBERS") current = level ?? (h.IsMeasures ? measures : h.Members.Prepend(h.All).ToList());
                 else if (p == "CHILDREN") current = current == null || current.Single().IsAll ? h.Members.ToList() : new List<Member>();
-                else if (current == null && !level && part == h.LevelName) level = true;
+                else if (current == null && level == null && (part == h.LevelName || part == "(All)"))
+                    level = part == "(All)" ? new List<Member> { h.All } : h.IsMeasures ? measures : h.Members;
                 else
                 {
                     Member m = part.StartsWith("&") ? h.Members.FirstOrDefault(x => x.Key == part[1..])

@@ -13,8 +13,6 @@ namespace Ssas
 {
     public partial class XmlaServer
     {
-        static readonly XNamespace Rowset = Xmla.NamespaceName + ":rowset", MdData = Xmla.NamespaceName + ":mddataset", Sql = "urn:schemas-microsoft-com:xml-sql";
-
         XElement Discover(string requestType, Dictionary<string, string> restrictions, Session session)
         {
             string[] columns;
@@ -46,8 +44,8 @@ namespace Ssas
                     rows = sessions.Values.Select(s => new object[] { s.ID, s.User, s.Catalog, s.LastCommand, s.Start });
                     break;
                 case "DISCOVER_TRACE_EVENTS":
-                    columns = new[] { "EventClass", "TextData" };
-                    rows = (session.TraceEvents ?? new List<string>()).Select(t => new object[] { TraceEventClass.QueryBegin.ToString(), t });
+                    columns = new[] { "SESSION_ID", "EventClass", "TextData" };
+                    rows = sessionTraces.SelectMany(t => t.Value.Select(text => new object[] { t.Key, TraceEventClass.QueryBegin.ToString(), text }));
                     break;
                 case "MDSCHEMA_CUBES":
                     columns = new[] { "CATALOG_NAME", "CUBE_NAME", "CUBE_TYPE", "LAST_SCHEMA_UPDATE", "LAST_DATA_UPDATE", "DESCRIPTION", "CUBE_CAPTION", "CUBE_SOURCE" };
