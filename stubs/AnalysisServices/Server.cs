@@ -40,6 +40,7 @@ namespace Microsoft.AnalysisServices
         }
 
         public bool Connected => connection?.State == ConnectionState.Open;
+        internal string ConnectionString { get; private set; }
         public string SessionID => connection?.SessionID;
         public SessionTrace SessionTrace { get; }
 
@@ -47,7 +48,8 @@ namespace Microsoft.AnalysisServices
         public void Connect(string connectionString)
         {
             string address = connectionString == "local" ? PumpAddress : connectionString;
-            connection = new AdomdConnection("Data Source=" + address + ";User ID=" + Environment.UserName + ";Password=" + Environment.UserName);
+            ConnectionString = "Data Source=" + address + ";User ID=" + Environment.UserName + ";Password=" + Environment.UserName;
+            connection = new AdomdConnection(ConnectionString);
             connection.Open();
             string metadata = (string)connection.GetSchemaDataSet("DISCOVER_XML_METADATA", null).Tables[0].Rows[0]["METADATA"];
             Server catalog = (Server)Serializer(typeof(Server)).Deserialize(new StringReader(metadata));
@@ -65,8 +67,6 @@ namespace Microsoft.AnalysisServices
             using AdomdCommand cmd = new AdomdCommand(command.ToString(SaveOptions.DisableFormatting), connection);
             cmd.ExecuteNonQuery();
         }
-
-        internal DataTable Discover(string requestType) => connection.GetSchemaDataSet(requestType, null).Tables[0];
 
         public void Restore(RestoreInfo info) => Execute(new XElement(Engine + "Restore", new XElement(Engine + "File", info.File),
             new XElement(Engine + "DatabaseName", info.DatabaseName), new XElement(Engine + "AllowOverwrite", info.AllowOverwrite),
@@ -112,20 +112,28 @@ namespace Microsoft.AnalysisServices
         }
     }
 
-    // The trace of this connection's own session: Start has the server record the session's events,
-    // Stop raises OnEvent for each that it recorded.
+    // The trace of the server connection's session: Start has the server record the session's statements,
+    // Stop reads them over a connection of its own (another client may have ended the session by then)
+    // and raises OnEvent for each.
     public class SessionTrace
     {
         readonly Server server;
+        string sessionID;
         public event TraceEventHandler OnEvent;
         public SessionTrace(Server server) { this.server = server; }
 
-        public void Start() => server.Execute(new XElement(Server.Engine + "Subscribe",
-            new XElement(Server.Engine + "Object", new XElement(Server.Engine + "TraceID", "SessionTrace"))));
+        public void Start()
+        {
+            sessionID = server.SessionID;
+            server.Execute(new XElement(Server.Engine + "Subscribe", new XElement(Server.Engine + "Object", new XElement(Server.Engine + "TraceID", "SessionTrace"))));
+        }
 
         public void Stop()
         {
-            foreach (DataRow row in server.Discover("DISCOVER_TRACE_EVENTS").Rows)
+            using AdomdConnection connection = new AdomdConnection(server.ConnectionString);
+            connection.Open();
+            AdomdRestrictionCollection restrictions = new AdomdRestrictionCollection { new AdomdRestriction("SESSION_ID", sessionID) };
+            foreach (DataRow row in connection.GetSchemaDataSet("DISCOVER_TRACE_EVENTS", restrictions).Tables[0].Rows)
                 OnEvent?.Invoke(this, new TraceEventArgs { TextData = (string)row["TextData"] });
         }
     }

@@ -21,19 +21,20 @@ namespace Ssas
         public string ID = Guid.NewGuid().ToString().ToUpperInvariant(), User, Catalog, LastCommand = "";
         public DateTime Start = DateTime.Now;
         public List<Member> Calculated = new();
-        public List<string> TraceEvents;   // recorded while a session trace runs
     }
 
     public partial class XmlaServer
     {
         static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/", Xmla = "urn:schemas-microsoft-com:xml-analysis",
-            Engine = Server.Engine, Xsd = "http://www.w3.org/2001/XMLSchema", Xsi = "http://www.w3.org/2001/XMLSchema-instance";
+            Engine = Server.Engine, Xsd = "http://www.w3.org/2001/XMLSchema", Xsi = "http://www.w3.org/2001/XMLSchema-instance",
+            Rowset = Xmla.NamespaceName + ":rowset", MdData = Xmla.NamespaceName + ":mddataset", Sql = "urn:schemas-microsoft-com:xml-sql";
         public const string DatabaseName = "Adventure Works DW 2008 SE";
 
         public readonly Server Catalog = new() { Name = Environment.MachineName, Edition = "Developer64", Version = "10.0.1600.22" };
         public readonly Cube Cube;
         readonly Dictionary<string, Session> sessions = new();
         readonly HashSet<Trace> started = new();
+        readonly Dictionary<string, List<string>> sessionTraces = new();   // the statements of each traced session, by its ID
         readonly HttpListener listener = new();
 
         public XmlaServer(string dataFile)
@@ -85,6 +86,7 @@ namespace Ssas
             string auth = context.Request.Headers["Authorization"];
             if (auth == null || !auth.StartsWith("Basic "))
             {
+                context.Request.InputStream.CopyTo(Stream.Null);
                 context.Response.StatusCode = 401;
                 context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"SSAS stand-in\"");
                 context.Response.Close();
@@ -104,7 +106,7 @@ namespace Ssas
                     new XElement("detail", new XElement(Xmla + "Error", new XAttribute("ErrorCode", "3238658048"), new XAttribute("Description", e.Message),
                         new XAttribute("Source", "SSAS stand-in"), new XAttribute("HelpFile", ""))));
             }
-            XElement envelope = new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap), header.HasElements ? header : null, new XElement(Soap + "Body", body));
+            XElement envelope = new XElement(Soap + "Envelope", header.HasElements ? header : null, new XElement(Soap + "Body", body));
             byte[] bytes = Encoding.UTF8.GetBytes(envelope.ToString(SaveOptions.DisableFormatting));
             context.Response.ContentType = "text/xml";
             context.Response.OutputStream.Write(bytes);
@@ -114,7 +116,7 @@ namespace Ssas
         XElement Dispatch(XElement header, XElement method, string user, XElement responseHeader)
         {
             Session session = null;
-            string id = (string)header?.Element(Xmla + "Session")?.Attribute("SessionId");
+            string id = (string)header?.Element(Xmla + "Session")?.Attribute("SessionId") ?? (string)header?.Element(Xmla + "EndSession")?.Attribute("SessionId");
             if (id != null && !sessions.TryGetValue(id, out session)) throw new InvalidOperationException("The session with ID '" + id + "' was not found.");
             if (header?.Element(Xmla + "BeginSession") != null)
             {
@@ -139,7 +141,8 @@ namespace Ssas
             string text = command.Name.LocalName == "Statement" ? command.Value : command.ToString();
             session.LastCommand = text;
             if (command.Name.LocalName != "Statement") return Command(command, session);
-            session.TraceEvents?.Add(text);
+            if (text.Trim() == "") return Empty();
+            sessionTraces.GetValueOrDefault(session.ID)?.Add(text);
             Mdx mdx = new Mdx(Cube, session.Calculated, text);
             if (mdx.TryCreateMember()) return Empty();
             MdxResult result = mdx.Select();
@@ -184,7 +187,7 @@ namespace Ssas
                     Process((ModelComponent)Find(target), session);
                     break;
                 case "Subscribe":
-                    if ((string)target.Element(Engine + "TraceID") == "SessionTrace") session.TraceEvents = new List<string>();
+                    if ((string)target.Element(Engine + "TraceID") == "SessionTrace") sessionTraces[session.ID] = new List<string>();
                     else started.Add((Trace)Find(target));
                     break;
                 case "Unsubscribe":
@@ -240,7 +243,7 @@ namespace Ssas
         void Restore(string file, string name, string password, bool allowOverwrite)
         {
             if (!File.Exists(file)) throw new InvalidOperationException("The file '" + file + "' was not found.");
-            XElement backup = XElement.Load(file);
+            XElement backup = XElement.Parse(File.ReadAllText(file));
             if ((string)backup.Element(Engine + "Password") != (password ?? "")) throw new InvalidOperationException("The password for the backup file '" + file + "' is wrong.");
             Database db = (Database)Server.Serializer(typeof(Database)).Deserialize(backup.Element(Engine + "Database").CreateReader());
             if (Catalog.Databases[name] != null && !allowOverwrite) throw new InvalidOperationException("The database '" + name + "' already exists.");
