@@ -22,18 +22,12 @@ namespace Ssas
             switch (requestType)
             {
                 case "DISCOVER_PROPERTIES":
-                    columns = new[] { "PropertyName", "PropertyDescription", "PropertyType", "PropertyAccessType", "IsRequired", "Value" };
-                    rows = new[] { new object[] { "Catalog", "Catalog", "string", "ReadWrite", false, session.Catalog },
-                        new object[] { "DBMSVersion", "DBMSVersion", "string", "Read", false, Catalog.Version },
-                        new object[] { "ServerName", "ServerName", "string", "Read", false, Catalog.Name } };
+                    columns = new[] { "PropertyName", "Value" };
+                    rows = new[] { new object[] { "Catalog", session.Catalog }, new object[] { "ProviderVersion", Catalog.Version } };
                     break;
                 case "DISCOVER_DATASOURCES":
-                    columns = new[] { "DataSourceName", "DataSourceDescription", "URL", "DataSourceInfo", "ProviderName", "ProviderType", "AuthenticationMode" };
-                    rows = new[] { new object[] { Catalog.Name, Catalog.Edition, Server.PumpAddress, "Data Source=" + Catalog.Name, "MSOLAP", "MDP", "Authenticated" } };
-                    break;
-                case "DBSCHEMA_CATALOGS":
-                    columns = new[] { "CATALOG_NAME", "DESCRIPTION", "DATE_MODIFIED" };
-                    rows = Catalog.Databases.Select(d => new object[] { d.Name, "", d.LastUpdate });
+                    columns = new[] { "DataSourceName", "DataSourceInfo" };
+                    rows = new[] { new object[] { Catalog.Name, "Data Source=" + Catalog.Name } };
                     break;
                 case "DISCOVER_XML_METADATA":
                     columns = new[] { "METADATA" };
@@ -48,37 +42,33 @@ namespace Ssas
                     rows = sessionTraces.SelectMany(t => t.Value.Select(text => new object[] { t.Key, TraceEventClass.QueryBegin.ToString(), text }));
                     break;
                 case "MDSCHEMA_CUBES":
-                    columns = new[] { "CATALOG_NAME", "CUBE_NAME", "CUBE_TYPE", "LAST_SCHEMA_UPDATE", "LAST_DATA_UPDATE", "DESCRIPTION", "CUBE_CAPTION", "CUBE_SOURCE" };
+                    columns = new[] { "CATALOG_NAME", "CUBE_NAME", "CUBE_SOURCE", "LAST_SCHEMA_UPDATE" };
                     DateTime updated = Catalog.Databases[DatabaseName]?.LastUpdate ?? DateTime.Now;
-                    rows = Cube.Hierarchies.Select(h => h.Dimension).Distinct().Select(d => new object[] { DatabaseName, "$" + d, "DIMENSION", updated, updated, "", d, (ushort)2 })
-                        .Prepend(new object[] { DatabaseName, cube, "CUBE", updated, updated, "", cube, (ushort)1 });
+                    rows = Cube.Hierarchies.Select(h => "$" + h.Dimension).Distinct().Prepend(cube).Select(c => new object[] { DatabaseName, c, (ushort)(c == cube ? 1 : 2), updated });
                     break;
                 case "MDSCHEMA_DIMENSIONS":
-                    columns = new[] { "CATALOG_NAME", "CUBE_NAME", "DIMENSION_NAME", "DIMENSION_UNIQUE_NAME", "DIMENSION_CAPTION", "DIMENSION_ORDINAL", "DIMENSION_TYPE", "DIMENSION_CARDINALITY", "DEFAULT_HIERARCHY", "DIMENSION_IS_VISIBLE" };
-                    rows = hierarchies.GroupBy(h => h.Dimension).Select((g, i) => new object[] { DatabaseName, cube, g.Key, "[" + g.Key + "]", g.Key, (uint)i,
-                        (short)(g.First().IsMeasures ? 2 : 0), (uint)g.First().Members.Count, g.First().UniqueName, true });
+                    columns = new[] { "CATALOG_NAME", "CUBE_NAME", "DIMENSION_NAME", "DIMENSION_UNIQUE_NAME" };
+                    rows = hierarchies.Select(h => h.Dimension).Distinct().Select(d => new object[] { DatabaseName, cube, d, "[" + d + "]" });
                     break;
                 case "MDSCHEMA_HIERARCHIES":
-                    columns = new[] { "CATALOG_NAME", "CUBE_NAME", "DIMENSION_UNIQUE_NAME", "HIERARCHY_NAME", "HIERARCHY_UNIQUE_NAME", "HIERARCHY_CAPTION", "DIMENSION_TYPE", "HIERARCHY_CARDINALITY", "DEFAULT_MEMBER", "ALL_MEMBER", "STRUCTURE", "HIERARCHY_ORDINAL", "HIERARCHY_IS_VISIBLE", "HIERARCHY_ORIGIN" };
-                    rows = hierarchies.Select((h, i) => new object[] { DatabaseName, cube, "[" + h.Dimension + "]", h.Name, h.UniqueName, h.Name, (short)(h.IsMeasures ? 2 : 0),
-                        (uint)h.Members.Count + (h.IsMeasures ? 0u : 1u), h.Default.UniqueName, h.All?.UniqueName, (short)0, (uint)i, true, (ushort)(h.IsMeasures ? 1 : 2) });
+                    columns = new[] { "CATALOG_NAME", "CUBE_NAME", "DIMENSION_UNIQUE_NAME", "HIERARCHY_NAME", "HIERARCHY_UNIQUE_NAME", "DEFAULT_MEMBER", "HIERARCHY_ORIGIN" };
+                    rows = hierarchies.Select(h => new object[] { DatabaseName, cube, "[" + h.Dimension + "]", h.Name, h.UniqueName, h.Default.UniqueName, (ushort)(h.IsMeasures ? 1 : 2) });
                     break;
                 case "MDSCHEMA_LEVELS":
-                    columns = new[] { "CATALOG_NAME", "CUBE_NAME", "DIMENSION_UNIQUE_NAME", "HIERARCHY_UNIQUE_NAME", "LEVEL_NAME", "LEVEL_UNIQUE_NAME", "LEVEL_CAPTION", "LEVEL_NUMBER", "LEVEL_CARDINALITY", "LEVEL_TYPE", "LEVEL_IS_VISIBLE" };
+                    columns = new[] { "CATALOG_NAME", "CUBE_NAME", "DIMENSION_UNIQUE_NAME", "HIERARCHY_UNIQUE_NAME", "LEVEL_NAME", "LEVEL_UNIQUE_NAME", "LEVEL_CAPTION", "LEVEL_NUMBER", "LEVEL_CARDINALITY" };
                     rows = hierarchies.SelectMany(h => (h.IsMeasures ? new[] { h.Default } : new[] { h.All, h.Members[0] }).Select(m => new object[] { DatabaseName, cube,
-                        "[" + h.Dimension + "]", h.UniqueName, m.IsAll ? "(All)" : h.LevelName, m.LevelUniqueName, m.IsAll ? "(All)" : h.LevelName, (uint)m.LevelNumber,
-                        (uint)(m.IsAll ? 1 : h.Members.Count), m.IsAll ? 1 : 0, true }));
+                        "[" + h.Dimension + "]", h.UniqueName, m.IsAll ? "(All)" : h.LevelName, m.LevelUniqueName, m.IsAll ? "(All)" : h.LevelName, (uint)m.LevelNumber, (uint)(m.IsAll ? 1 : h.Members.Count) }));
                     break;
                 case "MDSCHEMA_MEASURES":
-                    columns = new[] { "CATALOG_NAME", "CUBE_NAME", "MEASURE_NAME", "MEASURE_UNIQUE_NAME", "MEASURE_CAPTION", "MEASURE_AGGREGATOR", "DATA_TYPE", "MEASURE_IS_VISIBLE", "MEASUREGROUP_NAME", "DEFAULT_FORMAT_STRING" };
-                    rows = Cube.Measures.Members.Select(m => new object[] { DatabaseName, cube, m.Name, m.UniqueName, m.Name, 1, (ushort)5, true, "Sales", "Currency" });
+                    columns = new[] { "CATALOG_NAME", "CUBE_NAME", "MEASURE_NAME", "MEASURE_UNIQUE_NAME", "MEASURE_AGGREGATOR", "DATA_TYPE", "MEASUREGROUP_NAME" };
+                    rows = Cube.Measures.Members.Select(m => new object[] { DatabaseName, cube, m.Name, m.UniqueName, 1, (ushort)5, "Sales" });
                     break;
                 case "MDSCHEMA_PROPERTIES":
-                    columns = new[] { "CATALOG_NAME", "CUBE_NAME", "DIMENSION_UNIQUE_NAME", "HIERARCHY_UNIQUE_NAME", "LEVEL_UNIQUE_NAME", "PROPERTY_NAME", "PROPERTY_CAPTION", "PROPERTY_TYPE", "DATA_TYPE", "PROPERTY_CONTENT_TYPE", "PROPERTY_IS_VISIBLE" };
+                    columns = new[] { "CATALOG_NAME", "CUBE_NAME", "DIMENSION_UNIQUE_NAME", "HIERARCHY_UNIQUE_NAME", "LEVEL_UNIQUE_NAME", "PROPERTY_NAME", "PROPERTY_TYPE" };
                     // The key attribute of a dimension has the dimension's other attributes as member properties.
                     rows = Cube.Hierarchies.Where(h => Cube.Hierarchies.First(k => k.Dimension == h.Dimension) == h).SelectMany(k => Cube.Hierarchies
                         .Where(p => p.Dimension == k.Dimension && p != k).Select(p => new object[] { DatabaseName, cube, "[" + k.Dimension + "]", k.UniqueName,
-                            k.LevelUniqueName, p.Name, p.Name, (short)1, (ushort)130, (short)0, true }));
+                            k.LevelUniqueName, p.Name, (short)1 }));
                     break;
                 default:
                     throw new InvalidOperationException("The '" + requestType + "' request type is not supported.");
