@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
@@ -88,7 +87,6 @@ namespace Ssas
         static string Text(object value) => value switch
         {
             null => null,
-            bool b => b ? "true" : "false",
             DateTime d => XmlConvert.ToString(d, XmlDateTimeSerializationMode.Unspecified),
             IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
             _ => value.ToString()
@@ -96,7 +94,7 @@ namespace Ssas
 
         static string XsdType(object value) => value switch
         {
-            bool => "xsd:boolean", DateTime => "xsd:dateTime", double => "xsd:double", short => "xsd:short",
+            DateTime => "xsd:dateTime", double => "xsd:double", short => "xsd:short",
             ushort => "xsd:unsignedShort", int => "xsd:int", uint => "xsd:unsignedInt", _ => "xsd:string"
         };
 

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
-using System.Xml;
 using System.Xml.Linq;
 using Microsoft.AnalysisServices;
 using AmoCube = Microsoft.AnalysisServices.Cube;
@@ -61,8 +60,6 @@ namespace Ssas
             new Thread(server.Listen) { IsBackground = true }.Start();
             return server;
         }
-
-        public void Stop() => listener.Close();
 
         static void Main(string[] args)
         {
