@@ -92,7 +92,7 @@ namespace Ssas
         }
 
         // The measure summed over the rows that match every member of the tuple; empty where none match.
-        public double? Value(IEnumerable<Member> tuple, List<Member> calculated)
+        public double? Value(IEnumerable<Member> tuple)
         {
             Member measure = tuple.LastOrDefault(m => m.Hierarchy.IsMeasures) ?? Measures.Default;
             if (measure.Constant != null) return measure.Constant;
@@ -172,7 +172,7 @@ namespace Ssas
                 List<Member> tuple = new(result.Slicer);
                 int rest = ordinal;
                 foreach (List<Member[]> axis in result.Axes) { tuple.AddRange(axis[rest % axis.Count]); rest /= axis.Count; }
-                result.Cells[ordinal] = cube.Value(tuple, calculated);
+                result.Cells[ordinal] = cube.Value(tuple);
             }
             return result;
         }
