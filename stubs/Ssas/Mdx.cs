@@ -242,19 +242,19 @@ namespace Ssas
         List<Member[]> Members(List<string> path)
         {
             Hierarchy h = FindHierarchy(path);
-            List<Member> measures = h.Members.Concat(calculated).ToList();
+            // The measures of the session include its calculated members.
+            List<Member> members = h.IsMeasures ? h.Members.Concat(calculated).ToList() : h.Members;
             List<Member> level = null, current = null;
             foreach (string part in path.Skip(h.IsMeasures ? 1 : 2))
             {
                 string p = part.ToUpperInvariant();
-                if (p == "MEMBERS" || p == "ALLMEMBERS") current = level ?? (h.IsMeasures ? measures : h.Members.Prepend(h.All).ToList());
+                if (p == "MEMBERS" || p == "ALLMEMBERS") current = level ?? (h.All == null ? members : members.Prepend(h.All).ToList());
                 else if (p == "CHILDREN") current = current == null || current.Single().IsAll ? h.Members.ToList() : new List<Member>();
                 else if (current == null && level == null && (part == h.LevelName || part == "(All)"))
-                    level = part == "(All)" ? new List<Member> { h.All } : h.IsMeasures ? measures : h.Members;
+                    level = part == "(All)" ? new List<Member> { h.All } : members;
                 else
                 {
-                    Member m = part.StartsWith("&") ? h.Members.FirstOrDefault(x => x.Key == part[1..])
-                        : h.IsMeasures ? measures.FirstOrDefault(x => x.Name == part) : h.Members.FirstOrDefault(x => x.Name == part);
+                    Member m = members.FirstOrDefault(x => part.StartsWith("&") ? x.Key == part[1..] : x.Name == part);
                     current = new List<Member> { m ?? throw new FormatException("Query: the member '" + part + "' was not found in " + h.UniqueName + ".") };
                 }
             }
