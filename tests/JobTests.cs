@@ -86,11 +86,11 @@ namespace Tests
         [Fact]
         public void BackupRestore_backs_up_todays_databases_and_restores_backNewDB()
         {
+            _ = Stand.Server;
             Directory.CreateDirectory("C:/Backup");
             Server amo = new Server();
             amo.Connect("local");
             (amo.Databases.FindByName("NewDB") ?? amo.Databases.Add("NewDB")).Update();
-            amo.Databases.FindByName("NewDB").Backup(new BackupInfo { File = "C:/Backup/NewDB.abf", Password = "xxx" });
             string[] printed = Stand.Run("004_BackupRestore");
             Assert.Contains("Gesichert: " + AW, printed);
             Assert.Contains("Gesichert: NewDB", printed);

@@ -5,6 +5,9 @@ namespace Backup_Restore
 {
     class Ba_Re
     {
+        // One stamp for the whole run, so that the restore finds the backup this run wrote of NewDB.
+        static long stempel = DateTime.Now.ToFileTime();
+
         static void Main(string[] args)
         {
             Server serv = new Server();
@@ -33,7 +36,7 @@ namespace Backup_Restore
                 {
                     // The ToFileTime stamp keeps repeated runs from overwriting earlier backups;
                     // the name is the database name followed directly by the stamp.
-                    string backDatei = "C:/Backup/"+db.Name+DateTime.Now.ToFileTime()+".abf";
+                    string backDatei = "C:/Backup/"+db.Name+stempel+".abf";
 
                     BackupInfo backupinfo = new BackupInfo();
                     backupinfo.File = backDatei;
@@ -48,7 +51,7 @@ namespace Backup_Restore
         static void wiederherstellen(Server serv)                              
         {
             RestoreInfo resinfo = new RestoreInfo();
-            resinfo.File = "C:/Backup/NewDB.abf";
+            resinfo.File = "C:/Backup/NewDB"+stempel+".abf";
             resinfo.DatabaseName = "backNewDB";
             // Without AllowOverwrite the restore fails once backNewDB already exists.
             resinfo.AllowOverwrite = true;
