@@ -31,6 +31,7 @@ namespace Tests
         [Fact]
         public void Restore_refuses_a_wrong_password_a_missing_file_and_an_existing_database()
         {
+            _ = Stand.Server;
             Directory.CreateDirectory("C:/Backup");
             Server amo = new Server();
             amo.Connect("local");
