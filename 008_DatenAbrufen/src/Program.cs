@@ -86,7 +86,7 @@ namespace DatenAbrufen
         AdomdCommand cmd = conn.CreateCommand();
         cmd.CommandText =
             " SELECT [Product].[Color].members on 0," +
-            "{[Customer].[Gender].&F, [Customer].[Gender].&[M]} on 1 " +
+            "{[Customer].[Gender].&[F], [Customer].[Gender].&[M]} on 1 " +
             "FROM [Adventure Works] ";
 
 
