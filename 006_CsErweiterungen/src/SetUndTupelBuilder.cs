@@ -10,6 +10,13 @@ namespace Cs_Erweiterungen
             Member parent = element.Parent;
             SetBuilder setB = new SetBuilder();
 
+            // A top-level member such as the All member has no parent; it is its own only sibling.
+            if (parent == null)
+            {
+                setB.Add(new TupleBuilder(element).ToTuple());
+                return setB.ToSet();
+            }
+
             // The result includes the given member itself, since it is one of its parent's
             // children.
             foreach (Member kind in parent.GetChildren())
