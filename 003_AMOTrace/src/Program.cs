@@ -21,7 +21,7 @@ namespace AMO_Trace
             //Wenn der Trace schon einmal erstellt worden ist, wird er vor dem neuen Trace gelöscht.
             if (serv.Traces.FindByName("myTrace") != null)
             {
-                (serv.Traces.FindByName("myTrace") as Trace).Drop();
+                serv.Traces.FindByName("myTrace").Drop();
             }
 
             Trace trc = serv.Traces.Add("myTrace");
