@@ -55,7 +55,7 @@ namespace CommandExecute
                         // they print as NULL instead.
                         if (!reader.IsDBNull(i))
                         {
-                            Console.WriteLine(reader.GetString(i).ToString());
+                            Console.WriteLine(reader.GetString(i));
                         }
                         else
                         {
