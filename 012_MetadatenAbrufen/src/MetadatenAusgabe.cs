@@ -11,32 +11,26 @@ namespace MetadatenAbrufen
         static void Main(string[] args)
         {
             Microsoft.AnalysisServices.AdomdClient.AdomdConnection conn = new Microsoft.AnalysisServices.AdomdClient.AdomdConnection();
-            Microsoft.AnalysisServices.AdomdClient.CubeDef cube;
-            Microsoft.AnalysisServices.AdomdClient.Measure meas;
-            Microsoft.AnalysisServices.AdomdClient.Property prop;
 
             try
             {
                 conn.ConnectionString = "Data Source=http://localhost/xmla/msmdpump.dll;User ID=testuser;Password=testuser;Catalog= Adventure Works DW 2008 SE";
                 conn.Open();
 
-                foreach (Microsoft.AnalysisServices.AdomdClient.CubeDef Temp in conn.Cubes)
+                foreach (Microsoft.AnalysisServices.AdomdClient.CubeDef cube in conn.Cubes)
                 {
                     //Prüfen ob es ein Cube ist (didcube und kpicube werden z.b. übersprungen)
-                    if (Temp.Name.ToString().StartsWith("$") == false)
+                    if (cube.Name.StartsWith("$") == false)
                     {
                         // Cubenamen ausgeben
-                        cube = Temp;
                         Console.WriteLine(cube.Name);
                         // alle Measures durchgehen
-                        foreach (Microsoft.AnalysisServices.AdomdClient.Measure m in Temp.Measures)
+                        foreach (Microsoft.AnalysisServices.AdomdClient.Measure m in cube.Measures)
                         {
-                            meas = m;
                             Console.WriteLine("\t" + m.Name);
                             // Properties durchgehen
                             foreach (Microsoft.AnalysisServices.AdomdClient.Property p in m.Properties)
                             {
-                                prop = p;
                                 // A null property value concatenates as empty text, giving a line
                                 // that ends in "  :".
                                 Console.WriteLine("\t\t" + p.Name + "  :" + p.Value);
